@@ -48,7 +48,7 @@ namespace DreamViewerSetup {
     }
     // A process that exits while being inspected is ignored. Any other error from the check aborts
     // setup.
-    foreach(var existing in Process.GetProcessesByName("DreamViewer"))using(existing){try{if(!existing.HasExited){}}catch(Exception ex){if(!UpdateHandoff.ExitedDuringInspection(ex))throw;}}
+    foreach(var existing in Process.GetProcessesByName("DreamViewer"))using(existing){try{if(!existing.HasExited){throw new IOException(UpdateHandoff.StillRunningMessage);}}catch(Exception ex){if(!UpdateHandoff.ExitedDuringInspection(ex))throw;}}
     // The network file sits beside the running setup executable. It is read and validated before
     // anything is replaced, so a bad file stops setup with the old install intact.
     string oldNetwork=Path.Combine(Path.GetDirectoryName(Application.ExecutablePath),"network.dreamnetwork");

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -36,6 +38,58 @@ namespace DreamViewer.Tests {
    Run(Setup,"--silent");
    Assert.Equal(0,Run(Path.Combine(Dir,"Uninstall.exe"),"--uninstall --silent"));
    Assert.Equal(new[]{"Uninstall.exe"},Installed());
+  }
+  [Fact] public void AnInvalidNetworkFileStopsSetupBeforeAnythingIsInstalled(){
+   string own=Temp(),exe=Path.Combine(own,"DreamViewerSetup.exe");
+   File.Copy(Setup,exe);
+   File.WriteAllText(Path.Combine(own,"network.dreamnetwork"),"{\"key\":\"abc\",\"server\":\"10.0.0.1\",\"port\":51087}");
+   Assert.Equal(1,Run(exe,"--silent"));
+   Assert.StartsWith("This network file is invalid",Error);
+   Assert.Empty(Installed());
+  }
+  [Fact] public void ARunningDreamViewerStopsSetupBeforeAnythingIsInstalled(){
+   // Mono names a native process after its executable, so this copy of sleep is a process named DreamViewer.
+   string app=Path.Combine(Temp(),"DreamViewer");
+   File.Copy("/bin/sleep",app);
+   using(var p=Process.Start(new ProcessStartInfo(app,"60"){UseShellExecute=false})){
+    try{Assert.Equal(1,Run(Setup,"--silent"));}finally{p.Kill();}
+   }
+   Assert.StartsWith(UpdateHandoff.StillRunningMessage,Error);
+   Assert.Empty(Installed());
+  }
+ }
+ public class UpdateHandoffTests {
+  [Fact] public void MessageForCallsAnExitedProcessClosingAndShowsOtherErrors(){
+   var exited=new Win32Exception(299);
+   foreach(var e in new[]{null,new InvalidOperationException(),exited,new Exception("x",exited),new Exception("ReadProcessMemory failed")})
+    Assert.Equal(UpdateHandoff.ClosingMessage,UpdateHandoff.MessageFor(e));
+   Assert.Equal("Disk full",UpdateHandoff.MessageFor(new IOException("Disk full")));
+  }
+  [Fact] public void RetryWaitsAfterEachFailureButTheLastAndThenReportsLocked(){
+   var waits=new List<int>();int calls=0;
+   UpdateHandoff.Retry(delegate{calls++;if(calls==1)throw new IOException();if(calls==2)throw new UnauthorizedAccessException();},3,waits.Add);
+   Assert.Equal(new[]{0,1},waits);Assert.Equal(3,calls);
+   waits.Clear();Exception last=null;
+   var locked=Assert.Throws<IOException>(()=>UpdateHandoff.Retry(delegate{throw last=new UnauthorizedAccessException();},2,waits.Add));
+   Assert.Equal(new[]{0},waits);Assert.Equal(UpdateHandoff.LockedMessage,locked.Message);Assert.Same(last,locked.InnerException);
+   Assert.Throws<ArgumentNullException>(()=>UpdateHandoff.Retry(null,1,null));
+   Assert.Throws<ArgumentOutOfRangeException>(()=>UpdateHandoff.Retry(delegate{},0,null));
+  }
+  [Fact] public void ReplaceInstalledFileKeepsABackupOrMovesIntoPlace(){
+   string d=SetupTests.Temp(),source=Path.Combine(d,"new"),target=Path.Combine(d,"target"),backup=Path.Combine(d,"backup");
+   File.WriteAllText(source,"2");File.WriteAllText(target,"1");
+   UpdateHandoff.ReplaceInstalledFile(source,target,backup);
+   Assert.Equal("2",File.ReadAllText(target));Assert.Equal("1",File.ReadAllText(backup));
+   File.WriteAllText(source,"3");File.Delete(target);
+   UpdateHandoff.ReplaceInstalledFile(source,target,backup);
+   Assert.Equal("3",File.ReadAllText(target));Assert.False(File.Exists(source));
+  }
+  [Fact] public void WaitForPidWaitsForTheLauncherAndGivesUpWhileItStillRuns(){
+   using(var quick=Process.Start(new ProcessStartInfo("sleep","0.3"){UseShellExecute=false})){UpdateHandoff.WaitForPid(quick.Id,10000);Assert.True(quick.HasExited);}
+   using(var slow=Process.Start(new ProcessStartInfo("sleep","30"){UseShellExecute=false})){
+    try{Assert.Equal(UpdateHandoff.StillRunningMessage,Assert.Throws<IOException>(()=>UpdateHandoff.WaitForPid(slow.Id,300)).Message);}finally{slow.Kill();}
+   }
+   UpdateHandoff.WaitForPid(int.MaxValue,60000);
   }
  }
 }

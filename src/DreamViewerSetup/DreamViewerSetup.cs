@@ -1,19 +1,16 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using System.ServiceProcess;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using DreamViewer;
 namespace DreamViewerSetup {
  internal static class Setup {
   [STAThread]static int Main(string[] args){
    Application.EnableVisualStyles();
-   string version=System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
+   string version=Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
    bool update=args.Length==2 && args[0]=="--update";
    bool silent=Array.IndexOf(args,"--silent")>=0;
    bool uninstall=Array.IndexOf(args,"--uninstall")>=0;

@@ -48,8 +48,8 @@ namespace DreamViewerSetup {
     foreach(var existing in Process.GetProcessesByName("DreamViewer"))using(existing){try{if(!existing.HasExited){throw new IOException(UpdateHandoff.StillRunningMessage);}}catch(Exception ex){if(!UpdateHandoff.ExitedDuringInspection(ex))throw;}}
     // The network file sits beside the running setup executable. It is read and validated before
     // anything is replaced, so a bad file stops setup with the old install intact.
-    string oldNetwork=Path.Combine(Path.GetDirectoryName(Application.ExecutablePath),"network.dreamnetwork");
-    NetworkProfile profile=File.Exists(oldNetwork)?Profiles.Read(oldNetwork):null;
+    string networkFile=Path.Combine(Path.GetDirectoryName(Application.ExecutablePath),"network.dreamnetwork");
+    NetworkProfile profile=File.Exists(networkFile)?Profiles.Read(networkFile):null;
     Directory.CreateDirectory(dir);
     // Staging lives inside the install folder, so File.Replace and File.Move stay on one volume.
     string staging=Path.Combine(dir,".setup-"+Guid.NewGuid().ToString("N"));
